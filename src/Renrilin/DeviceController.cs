@@ -405,12 +405,11 @@ namespace Renrilin {
             if(manualDeviceList == null)
                 return;
 
-            AirplayDevice device;
             IPAddress ip_address;
             foreach(ManualDeviceSettings techDevice in manualDeviceList)
             {
                 //1.Check whether the device is already in the list
-                device = DeviceForFullName(techDevice.FullName);
+                AirplayDevice device = DeviceForFullName(techDevice.FullName);
 
                 if (device == null)
                 {

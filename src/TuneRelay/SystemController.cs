@@ -50,6 +50,8 @@ namespace TuneRelay
 			// Start HTTP Remote control
 			HTTPRemote.CreateInstance();
 
+			Renrilin.Utilities.SignalSender.StartHeartBeat();
+
             AirtunesServer.RegisterPlayer(this);
 		}
 

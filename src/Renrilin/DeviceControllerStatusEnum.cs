@@ -1,0 +1,10 @@
+namespace Renrilin
+{
+    public enum DeviceControllerStatusEnum
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

@@ -1,0 +1,7 @@
+namespace Renrilin
+{
+    public enum SignalStrengthEnum
+    {
+        High
+    }
+}

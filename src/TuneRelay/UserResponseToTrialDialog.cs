@@ -1,0 +1,9 @@
+namespace TuneRelay
+{
+    public enum UserResponseToTrialDialog
+    {
+        None,
+        ContinueTrial,
+        BuyNow
+    }
+}
