@@ -24,6 +24,11 @@ namespace AirTunesCommon.Crypto
             throw new NotImplementedException("issue 3: AirTunes protocol pieces");
         }
 
+        public static string AppleResponse(string challenge, System.Net.IPAddress localAddress, byte[] hardwareAddress)
+        {
+            throw new NotImplementedException("issue 3: AirTunes protocol pieces");
+        }
+
         public static string ComputeDigest(string password, string username, string realm, string nonce, string method, string uri, bool force)
         {
             throw new NotImplementedException("issue 3: AirTunes protocol pieces");
