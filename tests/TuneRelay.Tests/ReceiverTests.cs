@@ -29,11 +29,11 @@ namespace TuneRelay.Tests
                 Assert.Equal(200, Status(reply));
                 string response = Regex.Match(reply, "Apple-Response: (\\S+)").Groups[1].Value;
                 byte[] hardware = Enumerable.Range(0, 6).Select(i => Convert.ToByte(rig.Server.UniqueID.Substring(2 * i, 2), 16)).ToArray();
-                byte[] block = new byte[256];
-                block[1] = 1;
-                for (int i = 2; i < 256 - 33; i++) block[i] = 0xFF;
-                challenge.Concat(new byte[] { 127, 0, 0, 1 }).Concat(hardware).ToArray().CopyTo(block, 256 - 32);
                 var key = Rsa.ExportParameters(false);
+                byte[] block = new byte[key.Modulus.Length];
+                block[1] = 1;
+                for (int i = 2; i < block.Length - 33; i++) block[i] = 0xFF;
+                challenge.Concat(new byte[] { 127, 0, 0, 1 }).Concat(hardware).ToArray().CopyTo(block, block.Length - 32);
                 Assert.Equal(Unsigned(block), BigInteger.ModPow(Unsigned(Convert.FromBase64String(response.PadRight((response.Length + 3) / 4 * 4, '='))),
                     Unsigned(key.Exponent), Unsigned(key.Modulus)));
 

@@ -23,7 +23,7 @@ namespace TuneRelay.Tests
         public const double ClockOffset = 1000;
         public const uint FirstTimestamp = 1000000;
 
-        public static readonly RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(2048);
+        public static readonly RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(1024);
         public static string KeyFile
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RaopKey.xml"); }
