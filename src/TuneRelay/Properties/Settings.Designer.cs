@@ -269,5 +269,16 @@ namespace TuneRelay.Properties {
                 this["RemotePassword"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SkippedUpdateVersion {
+            get {
+                return ((string)(this["SkippedUpdateVersion"]));
+            }
+            set {
+                this["SkippedUpdateVersion"] = value;
+            }
+        }
     }
 }
