@@ -102,6 +102,7 @@ namespace TuneRelay
 
 
             application = new App();
+            application.InitializeComponent();
             application.Run();
 
             // App.Run blocks until the WPF app exits, so this runs only at shutdown; returning
