@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using Makaretu.Dns;
 
 namespace Mono.Zeroconf
 {
@@ -112,73 +113,20 @@ namespace Mono.Zeroconf
 
     public delegate void RegisterServiceEventHandler(object o, RegisterServiceEventArgs args);
 
-    public class ServiceBrowser : IDisposable
+    /// <summary>
+    /// Makaretu names for a service type and an instance. "local" and "local." are the same domain.
+    /// An instance name is one label even when it holds dots or '@'.
+    /// </summary>
+    internal static class MdnsNames
     {
-        public event ServiceBrowseEventHandler ServiceAdded;
-        public event ServiceBrowseEventHandler ServiceRemoved;
-
-        public void Browse(uint interfaceIndex, AddressProtocol addressProtocol, string regtype, string domain)
+        internal static DomainName Service(string regtype, string domain)
         {
-            throw new NotImplementedException("issue 6: Bonjour replacement");
+            return DomainName.Join(new DomainName(regtype), new DomainName(domain.TrimEnd('.')));
         }
 
-        public void Dispose()
+        internal static DomainName Instance(string name, string regtype, string domain)
         {
-            throw new NotImplementedException("issue 6: Bonjour replacement");
+            return DomainName.Join(new DomainName(new string[] { name }), Service(regtype, domain));
         }
     }
-
-    public class RegisterService : IDisposable
-    {
-        public string Name { get; set; }
-        public string RegType { get; set; }
-        public string ReplyDomain { get; set; }
-        public short Port { get; set; }
-        public ITxtRecord TxtRecord { get; set; }
-
-        public event RegisterServiceEventHandler Response;
-
-        public void Register()
-        {
-            throw new NotImplementedException("issue 6: Bonjour replacement");
-        }
-
-        public void Dispose()
-        {
-            throw new NotImplementedException("issue 6: Bonjour replacement");
-        }
-    }
-}
-
-namespace Mono.Zeroconf.Providers.Bonjour
-{
-    public class BrowseService : IResolvableService
-    {
-        public BrowseService(string name, string replyDomain, string regtype)
-        {
-            Name = name;
-            ReplyDomain = replyDomain;
-            RegType = regtype;
-        }
-
-        public string Name { get; private set; }
-        public string RegType { get; private set; }
-        public string ReplyDomain { get; private set; }
-        public uint NetworkInterface { get; private set; }
-        public IPHostEntry HostEntry { get; private set; }
-        public short Port { get; private set; }
-        public ITxtRecord TxtRecord { get; private set; }
-        public AddressProtocol AddressProtocol { get; set; }
-
-        public event ServiceResolvedEventHandler Resolved;
-
-        public void Resolve()
-        {
-            throw new NotImplementedException("issue 6: Bonjour replacement");
-        }
-    }
-}
-
-namespace Mono.Zeroconf.Providers
-{
 }
