@@ -14,9 +14,10 @@ namespace TuneRelay.Tests
     /// <summary>
     /// Data/alac352-source.pcm is 24 x 352 + 200 samples of two tones, a chirp and noise with a
     /// silent stretch (16-bit LE stereo); Data/alac352-frames.bin is each 352-sample piece of it
-    /// encoded on its own by Debian's ffmpeg ALAC encoder (mid/side and left/side mixing, runs of
-    /// zeros, a 200-sample last frame), taken out of the .m4a with the sample count dropped from
-    /// full frames as a sender sends them, each frame after its length in 2 bytes big-endian.
+    /// encoded on its own by Debian's ffmpeg ALAC encoder (which makes 4096-sample frames), taken
+    /// out of the .m4a, the sample count dropped from full frames as a sender sends them; each
+    /// frame follows its length in 2 bytes big-endian. They use mid/side and left/side mixing and
+    /// runs of zeros, and the last frame holds 200 samples.
     /// </summary>
     public class AlacTests
     {
@@ -37,14 +38,68 @@ namespace TuneRelay.Tests
         }
 
         [Fact]
-        public void TheFramesDecodeToTheSource()
+        public void TheBufferGivesBackThePcmTheSenderEncoded()
         {
-            var pcm = new List<byte>();
-            foreach (byte[] frame in Frames())
+            byte[] source = Data("alac352-source.pcm");
+            List<byte[]> frames = Frames();
+            // Read does not look into the tail packet (AudioBuffer.SeqNumForRTPTime), so the first
+            // frame is sent once more after the last.
+            frames.Add(frames[0]);
+            var crypto = new CryptoInfo
             {
-                pcm.AddRange(AlacCodec.AlacToPCM(frame, 0, frame.Length));
+                AES = Enumerable.Range(1, 16).Select(b => (byte)b).ToArray(),
+                IV = Enumerable.Range(101, 16).Select(b => (byte)b).ToArray(),
+                RSAAES_Str = "key",
+                IV_Str = "iv"
+            };
+            const uint start = 123456;
+            var buffer = new AudioBuffer(352, crypto, () => { });
+            try
+            {
+                for (int i = 0; i < frames.Count; i++)
+                {
+                    buffer.AddRawPacketToBuffer(SenderPacket(crypto, (ushort)(1000 + i), start + (uint)(i * 352), frames[i]));
+                }
+
+                byte[] read = new byte[source.Length];
+                for (int done = 0; done < read.Length; done += 4000)
+                {
+                    int count = Math.Min(4000, read.Length - done);
+                    Assert.Equal(count, buffer.Read(read, done, start + (uint)(done / 4), count));
+                }
+                Assert.Equal(source, read);
             }
-            Assert.Equal(Data("alac352-source.pcm"), pcm.ToArray());
+            finally
+            {
+                buffer.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// An RTP audio packet as a sender sends it: the payload's whole 16-byte blocks AES-CBC
+        /// encrypted from the session IV, the trailing bytes in clear.
+        /// </summary>
+        static byte[] SenderPacket(CryptoInfo crypto, ushort seqNum, uint timestamp, byte[] frame)
+        {
+            byte[] packet = new byte[12 + frame.Length];
+            packet[0] = 0x80;
+            packet[1] = 0x60;
+            packet[2] = (byte)(seqNum >> 8);
+            packet[3] = (byte)seqNum;
+            for (int i = 0; i < 4; i++)
+            {
+                packet[4 + i] = (byte)(timestamp >> (24 - 8 * i));
+            }
+            packet[11] = 7;
+            int whole = frame.Length / 16 * 16;
+            using (Aes aes = Aes.Create())
+            {
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.None;
+                aes.CreateEncryptor(crypto.AES, crypto.IV).TransformFinalBlock(frame, 0, whole).CopyTo(packet, 12);
+            }
+            Buffer.BlockCopy(frame, whole, packet, 12 + whole, frame.Length - whole);
+            return packet;
         }
 
         [Fact]
