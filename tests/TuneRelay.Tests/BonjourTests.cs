@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using GarnoRio.AirTunesServer;
 using Mono.Zeroconf;
 using Mono.Zeroconf.Providers.Bonjour;
 using Xunit;
@@ -12,18 +15,10 @@ namespace TuneRelay.Tests
     {
         private const int WaitMilliseconds = 10000;
 
-        // Advertises "_raop._tcp" exactly as the receiver does; once the receiver lands, a started
-        // Server takes its place here.
-        private static RegisterService StartReceiver(string name, short port)
+        private static int RtspPort(Server server)
         {
-            TxtRecord txt = new TxtRecord();
-            foreach (string item in new[] { "txtvers=1", "ch=2", "cn=0,1", "et=0,1", "sr=44100", "ss=16", "tp=UDP", "pw=false", "vn=3" })
-            {
-                txt.Add(item.Split('=')[0], item.Split('=')[1]);
-            }
-            RegisterService service = new RegisterService { Name = name, RegType = "_raop._tcp", ReplyDomain = "local.", Port = port, TxtRecord = txt };
-            service.Register();
-            return service;
+            var listener = (TcpListener)typeof(Server).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         [Fact]
@@ -31,7 +26,7 @@ namespace TuneRelay.Tests
         {
             var added = new BlockingCollection<IResolvableService>();
             var removed = new BlockingCollection<IResolvableService>();
-            RegisterService receiver = null;
+            Server receiver = null;
             using (ServiceBrowser browser = new ServiceBrowser())
             {
                 try
@@ -39,11 +34,15 @@ namespace TuneRelay.Tests
                     browser.ServiceAdded += (o, a) => added.Add(a.Service);
                     browser.ServiceRemoved += (o, a) => removed.Add(a.Service);
                     browser.Browse(0, AddressProtocol.IPv4, "_raop._tcp", "local");
-                    receiver = StartReceiver("ABCDEF123456@Kitchen", 5011);
+                    receiver = new Server("Kitchen", false, "", null);
+                    receiver.Start();
+                    string name = receiver.UniqueID + "@Kitchen";
 
                     IResolvableService found;
-                    Assert.True(added.TryTake(out found, WaitMilliseconds));
-                    Assert.Equal("ABCDEF123456@Kitchen", found.Name);
+                    do
+                    {
+                        Assert.True(added.TryTake(out found, WaitMilliseconds));
+                    } while (found.Name != name);
                     Assert.Equal("_raop._tcp", found.RegType);
                     Assert.Equal("local.", found.ReplyDomain);
 
@@ -55,7 +54,7 @@ namespace TuneRelay.Tests
                     Assert.Same(resolver, sender);
                     Assert.NotEmpty(resolver.HostEntry.AddressList);
                     Assert.All(resolver.HostEntry.AddressList, a => Assert.Equal(AddressFamily.InterNetwork, a.AddressFamily));
-                    Assert.Equal(5011, resolver.Port);
+                    Assert.Equal(RtspPort(receiver), (ushort)resolver.Port);
                     Assert.Equal("0,1", resolver.TxtRecord["et"].ValueString);
                     Assert.Equal("0,1", resolver.TxtRecord["cn"].ValueString);
                     Assert.Equal("UDP", resolver.TxtRecord["tp"].ValueString);
@@ -65,7 +64,7 @@ namespace TuneRelay.Tests
                     receiver = null;
                     IResolvableService lost;
                     Assert.True(removed.TryTake(out lost, WaitMilliseconds));
-                    Assert.Equal("ABCDEF123456@Kitchen", lost.Name);
+                    Assert.Equal(name, lost.Name);
                 }
                 finally
                 {
