@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using AirTunesCommon;
 using AirTunesCommon.Crypto;
@@ -91,14 +90,7 @@ namespace TuneRelay.Tests
                 packet[4 + i] = (byte)(timestamp >> (24 - 8 * i));
             }
             packet[11] = 7;
-            int whole = frame.Length / 16 * 16;
-            using (Aes aes = Aes.Create())
-            {
-                aes.Mode = CipherMode.CBC;
-                aes.Padding = PaddingMode.None;
-                aes.CreateEncryptor(crypto.AES, crypto.IV).TransformFinalBlock(frame, 0, whole).CopyTo(packet, 12);
-            }
-            Buffer.BlockCopy(frame, whole, packet, 12 + whole, frame.Length - whole);
+            SenderStandIn.Encrypt(crypto.AES, crypto.IV, frame).CopyTo(packet, 12);
             return packet;
         }
 

@@ -164,15 +164,25 @@ namespace TuneRelay.Tests
                 .Concat(Be(Timestamp(seq))).Concat(Be(0x1234u)).ToArray();
             byte[] payload = new byte[100];
             lock (random) random.NextBytes(payload);
+            byte[] cipher = Encrypt(key, iv, payload);
+            Plain[seq] = header.Concat(payload).ToArray();
+            encrypted[seq] = header.Concat(cipher).ToArray();
+            if (!skip) audio.Send(encrypted[seq], encrypted[seq].Length, new IPEndPoint(IPAddress.Loopback, serverPort));
+        }
+
+        /// <summary>
+        /// A payload as RAOP senders encrypt it: its whole 16-byte blocks AES-CBC from the session
+        /// IV, the trailing bytes in clear.
+        /// </summary>
+        public static byte[] Encrypt(byte[] key, byte[] iv, byte[] payload)
+        {
             byte[] cipher = (byte[])payload.Clone();
             using (var aes = new AesManaged { Key = key, IV = iv, Mode = CipherMode.CBC, Padding = PaddingMode.None })
             {
                 int whole = payload.Length / 16 * 16;
                 Buffer.BlockCopy(aes.CreateEncryptor().TransformFinalBlock(payload, 0, whole), 0, cipher, 0, whole);
             }
-            Plain[seq] = header.Concat(payload).ToArray();
-            encrypted[seq] = header.Concat(cipher).ToArray();
-            if (!skip) audio.Send(encrypted[seq], encrypted[seq].Length, new IPEndPoint(IPAddress.Loopback, serverPort));
+            return cipher;
         }
 
         public static uint Timestamp(ushort seq)
