@@ -1,3 +1,4 @@
+// Part of the Mono.Zeroconf replacement over Makaretu.Dns.Multicast: resolving one browsed instance.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,14 +115,13 @@ namespace Mono.Zeroconf.Providers.Bonjour
             ServiceResolvedEventHandler handler = Resolved;
             if (handler != null)
             {
-                handler(this, new ServiceResolvedEventArgs(this));
+                handler(this, new ServiceResolvedEventArgs());
             }
         }
 
         private bool isWanted(IPAddress address)
         {
-            return AddressProtocol == AddressProtocol.Any
-                || (address.AddressFamily == AddressFamily.InterNetworkV6) == (AddressProtocol == AddressProtocol.IPv6);
+            return address.AddressFamily == AddressFamily.InterNetwork;
         }
     }
 }

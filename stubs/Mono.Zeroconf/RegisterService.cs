@@ -1,3 +1,4 @@
+// Part of the Mono.Zeroconf replacement over Makaretu.Dns.Multicast: publishing a service.
 using System;
 using System.Linq;
 using System.Net.Sockets;

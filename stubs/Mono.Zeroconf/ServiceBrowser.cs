@@ -1,3 +1,4 @@
+// Part of the Mono.Zeroconf replacement over Makaretu.Dns.Multicast: browsing a service type.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -9,15 +9,12 @@ namespace Mono.Zeroconf
 {
     public enum AddressProtocol
     {
-        Any,
-        IPv4,
-        IPv6
+        IPv4
     }
 
     public enum ServiceErrorCode
     {
-        None,
-        Unknown
+        None
     }
 
     public class TxtRecordItem
@@ -89,12 +86,6 @@ namespace Mono.Zeroconf
 
     public class ServiceResolvedEventArgs : EventArgs
     {
-        public ServiceResolvedEventArgs(IResolvableService service)
-        {
-            Service = service;
-        }
-
-        public IResolvableService Service { get; private set; }
     }
 
     public delegate void ServiceResolvedEventHandler(object o, ServiceResolvedEventArgs args);

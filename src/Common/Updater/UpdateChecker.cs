@@ -57,15 +57,13 @@ namespace Common.Updater
         WebRequest request = null;
         /// <summary>
         /// Closes the open dialog. Kept as a delegate rather than the window itself, so that this
-        /// class also loads where WPF is absent (the tests run under Mono).
+        /// class also loads where WPF is absent.
         /// </summary>
         Action closeDialog = null;
         bool stopped = false;
 
         /// <summary>
-        /// Nothing is shown unless a newer version is found: failures only go to the trace. The
-        /// only caller passes true, so a louder check that also reports "no update" or a failure
-        /// to the user is not made.
+        /// Nothing is shown unless a newer version is found: failures only go to the trace.
         /// </summary>
         public void CheckForUpdate(bool silent)
         {
