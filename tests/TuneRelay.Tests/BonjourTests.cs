@@ -55,8 +55,8 @@ namespace TuneRelay.Tests
                     Assert.NotEmpty(resolver.HostEntry.AddressList);
                     Assert.All(resolver.HostEntry.AddressList, a => Assert.Equal(AddressFamily.InterNetwork, a.AddressFamily));
                     Assert.Equal(RtspPort(receiver), (ushort)resolver.Port);
-                    Assert.Equal("0,1", resolver.TxtRecord["et"].ValueString);
-                    Assert.Equal("0,1", resolver.TxtRecord["cn"].ValueString);
+                    Assert.Equal("1", resolver.TxtRecord["et"].ValueString);
+                    Assert.Equal("1", resolver.TxtRecord["cn"].ValueString);
                     Assert.Equal("UDP", resolver.TxtRecord["tp"].ValueString);
                     Assert.Null(resolver.TxtRecord["am"]);
 

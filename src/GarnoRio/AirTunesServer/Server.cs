@@ -106,8 +106,8 @@ namespace GarnoRio.AirTunesServer
             TxtRecord txt = new TxtRecord();
             txt.Add("txtvers", "1");
             txt.Add("ch", "2");
-            txt.Add("cn", "0,1");
-            txt.Add("et", "0,1");
+            txt.Add("cn", "1");
+            txt.Add("et", "1");
             txt.Add("sr", "44100");
             txt.Add("ss", "16");
             txt.Add("tp", "UDP");
