@@ -2005,6 +2005,7 @@ namespace Renrilin {
             {
                 this.IsMute = true;
             }
+            UpdateVolume();
         }
         #endregion
 

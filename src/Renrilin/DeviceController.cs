@@ -565,6 +565,13 @@ namespace Renrilin {
             {
                 IsMute = false;
             }
+            foreach (AirplayDevice device in devices.ToArray())
+            {
+                if (device.Status == AirplayDevice.DeviceStatus.Connected)
+                {
+                    device.UpdateVolume();
+                }
+            }
         }
 
         /// <summary>

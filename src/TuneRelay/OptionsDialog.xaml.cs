@@ -66,9 +66,9 @@ namespace TuneRelay
         private void AddSpeaker_Click(object sender, RoutedEventArgs e)
         {
             UInt16 port;
-            if (!UInt16.TryParse(portTextBox.Text, out port))
+            if (!UInt16.TryParse(portTextBox.Text, out port) || port == 0)
             {
-                MessageBox.Show("Port must be a number from 0 to 65535.", "TuneRelay", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("Port must be a number from 1 to 65535.", "TuneRelay", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             DeviceController.Instance.AddManualDevice(ipTextBox.Text, port, nameTextBox.Text,

@@ -1,7 +1,10 @@
 // A plain stand-in for the Windows Script Host COM types (IWshRuntimeLibrary) that
-// OptionsViewController.SetStartup uses: a COM reference cannot build off Windows. Save() writes a
-// small text file at the shortcut's path holding the target, working folder and arguments, so that
-// turning "launch at login" on and off creates and deletes a file there.
+// OptionsViewController.SetStartup uses: a COM reference cannot build off Windows. Save() hands on
+// to the real Windows Script Host (WScript.Shell, late-bound) where it exists, so Windows gets a
+// real shortcut; elsewhere it writes a small text file at the shortcut's path holding the target,
+// working folder and arguments, so that turning "launch at login" on and off creates and deletes a
+// file there.
+using System;
 using System.IO;
 
 namespace IWshRuntimeLibrary
@@ -37,6 +40,17 @@ namespace IWshRuntimeLibrary
 
         public void Save()
         {
+            // Mono has no COM activation: its GetTypeFromProgID throws rather than returning null.
+            Type shellType = Environment.OSVersion.Platform == PlatformID.Win32NT ? Type.GetTypeFromProgID("WScript.Shell") : null;
+            if (shellType != null)
+            {
+                dynamic shortcut = ((dynamic)Activator.CreateInstance(shellType)).CreateShortcut(pathLink);
+                shortcut.TargetPath = TargetPath;
+                shortcut.WorkingDirectory = WorkingDirectory;
+                shortcut.Arguments = Arguments;
+                shortcut.Save();
+                return;
+            }
             File.WriteAllLines(pathLink, new[] { "TargetPath=" + TargetPath, "WorkingDirectory=" + WorkingDirectory, "Arguments=" + Arguments });
         }
     }
