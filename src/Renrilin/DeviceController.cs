@@ -202,15 +202,7 @@ namespace Renrilin {
                         updatingVolumeTimer.Change(2000, 0);
                     }
                 }
-                // Iterating a snapshot keeps the loop valid while other threads add or remove
-                // devices.
-                foreach (AirplayDevice device in devices.ToArray())
-                {
-                    if (device.Status == AirplayDevice.DeviceStatus.Connected)
-                    {
-                        device.UpdateVolume();
-                    }
-                }
+                updateConnectedDevicesVolume();
                 NotifyPropertyChanged("MasterVolume");
             }
         }
@@ -565,6 +557,13 @@ namespace Renrilin {
             {
                 IsMute = false;
             }
+            updateConnectedDevicesVolume();
+        }
+
+        private void updateConnectedDevicesVolume()
+        {
+            // Iterating a snapshot keeps the loop valid while other threads add or remove
+            // devices.
             foreach (AirplayDevice device in devices.ToArray())
             {
                 if (device.Status == AirplayDevice.DeviceStatus.Connected)
