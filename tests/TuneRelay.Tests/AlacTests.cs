@@ -41,9 +41,6 @@ namespace TuneRelay.Tests
         {
             byte[] source = Data("alac352-source.pcm");
             List<byte[]> frames = Frames();
-            // Read does not look into the tail packet (AudioBuffer.SeqNumForRTPTime), so the first
-            // frame is sent once more after the last.
-            frames.Add(frames[0]);
             var crypto = new CryptoInfo
             {
                 AES = Enumerable.Range(1, 16).Select(b => (byte)b).ToArray(),

@@ -324,9 +324,8 @@ namespace GarnoRio.AirTunesServer
                     return -1;
                 }
 				ushort testingSeqNum = head.Value;
-				// The loop stops before checking tail, so a time that falls inside the tail packet
-				// is not found and returns -1.
-				while (testingSeqNum != tail)
+				// Checks every packet from head up to and including tail.
+				do
 				{
 					// Matches the packet whose sample range [timestamp, timestamp +
 					// SamplesPerPacket) contains the time. Comparing against an empty slot's null
@@ -335,8 +334,8 @@ namespace GarnoRio.AirTunesServer
 					{
 						return testingSeqNum;
 					}
-					testingSeqNum++;
 				}
+				while (testingSeqNum++ != tail);
               
                        
             }

@@ -76,6 +76,8 @@ namespace GarnoRio.AirTunesServer
                         decryptor.TransformBlock(Packet, i, 16, decryptedPacket, i);
                     }
                     Buffer.BlockCopy(Packet, i, decryptedPacket, i, this.Packet.Length - i);
+                    decryptor.Dispose();
+                    aesProvider.Dispose();
 
                     _decryptedPacket = decryptedPacket;
                     return decryptedPacket;

@@ -518,9 +518,12 @@ namespace GarnoRio.AirTunesServer
                         return;
                     firstTime = false;
 
+                    // Flush and Dispose replace the buffer under bufferLock, so it is scanned
+                    // under the same lock.
+                    lock (bufferLock)
                     {
 
-                        if (ABuffer.PacketsBuffered > 1)
+                        if (ABuffer != null && ABuffer.PacketsBuffered > 1)
                         {
                             for (ushort i = (ushort)(ABuffer.head.Value + 1); i != ABuffer.tail; i++)
                             {
