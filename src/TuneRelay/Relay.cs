@@ -325,7 +325,10 @@ namespace TuneRelay
 									device.Standby();							
 									if (device.ResendList !=null)
 										{
-										device.ResendList.Clear();
+										lock (resendListAccessLock)
+											{
+											device.ResendList.Clear();
+											}
 								        }
 									}
 								}
@@ -369,7 +372,10 @@ namespace TuneRelay
 								device.Resume();
 								if (device.ResendList !=null)
 									{
-									device.ResendList.Clear();
+									lock (resendListAccessLock)
+										{
+										device.ResendList.Clear();
+										}
                                     }
 								}
 							}
@@ -438,7 +444,10 @@ namespace TuneRelay
 							device.Standby();
 							if (device.ResendList != null)
 							    {
-								device.ResendList.Clear();
+								lock (resendListAccessLock)
+									{
+									device.ResendList.Clear();
+									}
 							    }
 							}
 						}
@@ -627,12 +636,11 @@ namespace TuneRelay
 						{
 						if (device.ResendList.Count>0)
 							{
-							// The head is read outside resendListAccessLock; only the removal
-							// takes the lock.
-							var seqNum = device.ResendList[0];
+							ushort seqNum;
 
 							lock (resendListAccessLock)
 								{                            
+								seqNum = device.ResendList[0];
 								device.ResendList.Remove(seqNum);
 							    }
 
@@ -723,6 +731,7 @@ namespace TuneRelay
 			}
 		void stopControlChannel()
 			{ 
+			controlPortClient.Close();
 			}
 
 
@@ -875,7 +884,7 @@ namespace TuneRelay
 						return;
 					    }
 					// or, carry on
-					var diff = Buffer.tail.Value -currSeqNum.Value;                        
+					var diff = (ushort) (Buffer.tail.Value -currSeqNum.Value);                        
 					// Hysteresis: a device is paused above 100 and resumed below 50, so one
 					// borderline gap cannot toggle a device on every pass. Pauses and resumes are
 					// spaced at least 2 seconds apart.

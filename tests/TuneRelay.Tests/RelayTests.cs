@@ -13,6 +13,7 @@ namespace TuneRelay.Tests
         public void TheRelayHandsOnTheSendersClockKeyAndPackets()
         {
             AudioSource.CreateInstance();
+            int controlPort;
             try
             {
                 using (var rig = new ReceiverRig())
@@ -20,6 +21,7 @@ namespace TuneRelay.Tests
                 using (var speaker = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 {
                     AudioSource.Instance.Relay = rig.Relay;
+                    controlPort = rig.Relay.ControlPortNumber;
                     Assert.True(sender.StartStreaming());
 
                     // A speaker's timing request is answered on the sender's clock, which runs
@@ -54,6 +56,15 @@ namespace TuneRelay.Tests
                     Assert.Null(AudioSource.Instance.Relay.Buffer);
                     Assert.True(WaitFor(() => AudioSource.Instance.CurrentSeqNum == 0));
                     Assert.Equal(0u, AudioSource.Instance.RTPTimestamp);
+                }
+                // The disposed relay has closed its control port, so a packet sent there is refused.
+                using (var probe = new UdpClient())
+                {
+                    probe.Connect(IPAddress.Loopback, controlPort);
+                    probe.Send(new byte[1], 1);
+                    probe.Client.ReceiveTimeout = 2000;
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    Assert.NotEqual(SocketError.TimedOut, Assert.Throws<SocketException>(() => probe.Receive(ref from)).SocketErrorCode);
                 }
             }
             finally
