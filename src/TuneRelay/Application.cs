@@ -136,21 +136,23 @@ namespace TuneRelay
 
 				window.ShowWindowAtDefaultPosition();
 			}
-			catch (NullReferenceException)
+			catch (NullReferenceException ex)
 			{	// closing while undocking		
 				if (GlobalFlags.Closing == true)
 				{
 					Environment.Exit(1);
 					return;
 				}
+				Trace.TraceError("Activate: " + ex);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				if (GlobalFlags.Closing == true)
 				{
 					Environment.Exit(1);
 					return;
 				}
+				Trace.TraceError("Activate: " + ex);
 			}
 		}
 

@@ -156,7 +156,7 @@ namespace TuneRelay
                 }
                 catch (System.Exception ex)
                 {
-                    Trace.WriteLine("Problem in Disconnect " + ex.InnerException);
+                    Trace.WriteLine("Problem in Disconnect " + ex);
                 }
             }
             
@@ -301,7 +301,10 @@ namespace TuneRelay
                 iconStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Images/ico_24.ico")).Stream;
             }
 
-            return new System.Drawing.Icon(iconStream);
+            using (iconStream)
+            {
+                return new System.Drawing.Icon(iconStream);
+            }
         }
 
         public void ShowWindowAtDefaultPosition()
@@ -436,9 +439,9 @@ namespace TuneRelay
             {
                 newTop = translatedPointer.Y + 20;
 
-                if (newTop + ActualHeight > screenHeightInWPF)
+                if (newTop + ActualHeight > screenBoundsBottomRight.Y)
                 {
-                    newTop = 50;
+                    newTop = screenBoundsTopLeft.Y + 50;
                 }
             }
 

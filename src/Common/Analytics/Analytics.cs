@@ -77,7 +77,7 @@ namespace Common.Analytics
                 // Get the request stream.
                 Stream dataStream = request.GetRequestStream();
                 // Write the data to the request stream.
-                using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
+                using (StreamWriter sw = new StreamWriter(dataStream))
                 {
                     sw.Write(text);
                     sw.Flush();
