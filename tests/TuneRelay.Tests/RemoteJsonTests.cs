@@ -19,5 +19,15 @@ namespace TuneRelay.Tests
             Assert.Null(JSONUtils.GetCommandDictionary("{\"VOLUME\":{\"LEVEL\":\"20\"}}"));
             Assert.Null(JSONUtils.GetCommandDictionary("VOLUME=20"));
         }
+
+        [Fact]
+        public void TheRemoteParsesARequestAndRefusesAnEmptyOne()
+        {
+            var request = HTTPRequest.CreateHTTPRequestObject("put /master HTTP/1.0\r\nContent-Length: 4\r\n\r\nabcdef");
+            Assert.Equal("PUT", request.Method);
+            Assert.Equal("/MASTER", request.Resource);
+            Assert.Equal("abcd", request.Body);
+            Assert.Null(HTTPRequest.CreateHTTPRequestObject(""));
+        }
     }
 }

@@ -561,7 +561,14 @@ namespace Renrilin.HTTPRemoteControl
                     if (responseStr == null) responseStr = internalServerError();
                     Byte[] responseData = System.Text.Encoding.UTF8.GetBytes(responseStr);
 
-                    stream.Write(responseData, 0, responseData.Length);
+                    try
+                    {
+                        stream.Write(responseData, 0, responseData.Length);
+                    }
+                    catch (IOException)
+                    {
+                        // the client left before its reply: the loop serves the next one
+                    }
                     stream.Close();
                     client.Close();
                 }
@@ -807,7 +814,7 @@ namespace Renrilin.HTTPRemoteControl
                         return badRequest("Body length is zero.");
                     }
                     Dictionary<string, string> iDict = JSONUtils.GetCommandDictionary(System.Uri.UnescapeDataString(request.Body));
-                    var dict = new Dictionary<string, string>(iDict, StringComparer.OrdinalIgnoreCase);
+                    var dict = iDict == null ? null : new Dictionary<string, string>(iDict, StringComparer.OrdinalIgnoreCase);
                     if (dict == null)
                     {
       

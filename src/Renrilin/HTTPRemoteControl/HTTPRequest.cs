@@ -22,7 +22,7 @@ namespace Renrilin.HTTPRemoteControl
             int contentlen = 0;
 
             //validate and split the first line of the request
-            string firstLine = sr.ReadLine().ToUpper();
+            string firstLine = (sr.ReadLine() ?? "").ToUpper();
             // A single-space split needs exactly three parts. Doubled spaces or a missing protocol
             // make the request invalid.
             string[] firstLineArray = firstLine.Split(' ');
