@@ -23,10 +23,12 @@ namespace Renrilin.Utilities
         static Timer heartBeatTimer = null;
         static Thread signalSenderThread = null;
         static Queue<string> signalQ = null;
+        static object syncRoot = new object();
 
         /// <summary>
         /// Runs for the life of the process. Any exception stops the thread and sets ignoreSending,
-        /// which blocks sending until the next heartbeat clears it.
+        /// which blocks sending until the next heartbeat clears it; the next signal then starts a
+        /// new thread.
         /// </summary>
         static void signalSenderThreadEntry()
         {
@@ -40,10 +42,11 @@ namespace Renrilin.Utilities
                     // and only feedback and crash signals are sent, until the backlog shrinks.
                     if (signalQ.Count > 15)
                     {
-                        msg = signalQ.Dequeue();
+                        lock (syncRoot) msg = signalQ.Dequeue();
                         if (msg.ToUpper().Contains("FEEDBACK") || msg.ToUpper().Contains("CRASH"))
                         {
                             sendSignalToSupport(msg);
+                            continue;
                         }
                         else
                         {
@@ -52,7 +55,7 @@ namespace Renrilin.Utilities
                     }
                     if (signalQ.Count > 0)
                     {
-                        msg = signalQ.Dequeue();
+                        lock (syncRoot) msg = signalQ.Dequeue();
                         sendSignalToSupport(msg);
                     }
                     // Sleeps only when the queue is empty, so a backlog drains without delay.
@@ -66,6 +69,7 @@ namespace Renrilin.Utilities
             catch
             {
                 ignoreSending = true;
+                signalSenderThread = null;
             }
         }
 
@@ -118,19 +122,22 @@ namespace Renrilin.Utilities
             {
                 // The queue and thread are created on first use, so nothing runs until a signal is
                 // sent.
-                if (signalQ == null)
+                lock (syncRoot)
                 {
-                    signalQ = new Queue<string>();
-                }
-                if (signalSenderThread == null)
-                {
+                    if (signalQ == null)
+                    {
+                        signalQ = new Queue<string>();
+                    }
+                    if (signalSenderThread == null)
+                    {
                     
-                    signalSenderThread = new Thread(new ThreadStart(signalSenderThreadEntry));
-                    signalSenderThread.Priority = ThreadPriority.Lowest;
-                    signalSenderThread.IsBackground = true;
-                    signalSenderThread.Start();
+                        signalSenderThread = new Thread(new ThreadStart(signalSenderThreadEntry));
+                        signalSenderThread.Priority = ThreadPriority.Lowest;
+                        signalSenderThread.IsBackground = true;
+                        signalSenderThread.Start();
+                    }
+                    signalQ.Enqueue(message);
                 }
-                signalQ.Enqueue(message);
             }
             catch
             {
