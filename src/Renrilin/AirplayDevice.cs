@@ -2723,7 +2723,8 @@ namespace Renrilin {
 
         /// <summary>
         /// Splits on commas when the string has any, otherwise on spaces. Each piece is matched by
-        /// a substring test on the part before '='; the last match wins and its quotes are trimmed.
+        /// a substring test on the part before its first '='; the last match wins and its quotes
+        /// are trimmed, so a value such as a padded base64 nonce keeps its own '='.
         /// Example: 'Digest realm="abc", nonce="1234"' splits into 'Digest realm="abc"' and '
         /// nonce="1234"', giving "abc" for realm and "1234" for nonce. A missing key gives "".
         /// </summary>
@@ -2750,7 +2751,7 @@ namespace Renrilin {
 
             foreach (string kv in kvList)
             {
-                string[] kvARR = kv.Split(new char[] { '=' });
+                string[] kvARR = kv.Split(new char[] { '=' }, 2);
                 if (kvARR[0].Contains(key))
                 {
                     value = kvARR[1].Trim(new char[] { '"' });
@@ -3136,6 +3137,7 @@ namespace Renrilin {
                 cleanUp();
                 LogError("FLUSH - Exit due to error");
                 reconnectIfNetworkError();
+                flushing = false;
                 return;
             }
 
