@@ -757,7 +757,7 @@ namespace Renrilin {
                 }
                 catch (Exception e2)
                 {
-                    this.LogError("Err_UnableToCloseConnection2_" + e.Message);
+                    this.LogError("Err_UnableToCloseConnection2_" + e2.Message);
                     SignalSender.SendSignal("Err_UnableToCloseConnection2_" + e2.Message);
                 }
 
@@ -1371,7 +1371,7 @@ namespace Renrilin {
                 LogQ.Write("SOCKET_EXCEPTION1");
                 SignalSender.SendSignal("Dev_" + FullName.Substring(0, 4) + "_ConnectionFailed1");
                 LogError("Socket Connection Exception. Code: " + se.ErrorCode);
-                tcpClient = null;
+                closeConnection();
 
                 // A discovered device forgets its address after a socket failure so the next
                 // connect resolves it again. A manual device keeps its configured address and
@@ -1392,7 +1392,7 @@ namespace Renrilin {
                 LogQ.Write("SOCKET_EXCEPTION2");
                 SignalSender.SendSignal("Dev_" + FullName.Substring(0, 4) + "_ConnectionFailed2");
                 LogError("Error while connecting:" + ee.ToString());
-                tcpClient = null;
+                closeConnection();
                 LogInfo("connectTcpClient - Exit");
                 return;
             }
@@ -1441,7 +1441,7 @@ namespace Renrilin {
                     && ((encryptionTypes & EncryptionTypes.Fairplay_SAP_2_5) == 0)
                     && ((encryptionTypes & EncryptionTypes.MFiSAP) == 0))
                 {
-                    if (deviceModel.ToUpper().Contains("AppleTV") == true)
+                    if (deviceModel.ToUpper().Contains("APPLETV") == true)
                     {
                         Trace.WriteLine("XBMC_DETECTED");
                         return true;
@@ -2335,7 +2335,7 @@ namespace Renrilin {
         public void Standby()
         {
             LogInfo("Entering - Standby function");
-            if (Status != DeviceStatus.Connected && SubState != ConnectedSubState.Streaming)
+            if (Status != DeviceStatus.Connected || SubState != ConnectedSubState.Streaming)
             {
                 LogWarning("Invalid State to Standby");
                 return;
@@ -2402,7 +2402,7 @@ namespace Renrilin {
         public void Resume()
         {
             LogInfo("Resume function Enter");
-            if (Status != DeviceStatus.Connected && SubState != ConnectedSubState.Standby)
+            if (Status != DeviceStatus.Connected || SubState != ConnectedSubState.Standby)
             {
                 LogWarning("Invalid State to Resume");
                 return;
@@ -2519,16 +2519,22 @@ namespace Renrilin {
             public void ClearAllLog()
             {
                 if (logs == null) return; 
-                logs.Clear();
+                lock (addLock)
+                {
+                    logs.Clear();
+                }
             }
 
             public String GetAllLog()
             {
                 StringWriter output = new StringWriter();
 
-                foreach (String log in logs)
+                lock (addLock)
                 {
-                    output.WriteLine(log); 
+                    foreach (String log in logs)
+                    {
+                        output.WriteLine(log); 
+                    }
                 }
 
                 return output.ToString();

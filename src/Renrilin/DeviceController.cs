@@ -775,7 +775,7 @@ namespace Renrilin {
 
         /// <summary>
         /// Only Status changes from devices affect the aggregate. The lock serialises recomputation
-        /// with the removals in loadDeviceListWithManualDevices.
+        /// with the removals in loadDeviceListWithManualDevices and ServiceLost.
         /// </summary>
         void device_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -1024,7 +1024,10 @@ namespace Renrilin {
                             () => devices.Remove(device)));
 
                         Trace.WriteLine("Service Removed: " + args.Service.Name);
-                        Status = findStatus();
+                        lock (lockForDevicePropertyChanged)
+                        {
+                            Status = findStatus();
+                        }
                         NotifyPropertyChanged("DeviceCount");
                     }
                     else
