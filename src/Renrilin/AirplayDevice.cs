@@ -757,7 +757,7 @@ namespace Renrilin {
                 }
                 catch (Exception e2)
                 {
-                    this.LogError("Err_UnableToCloseConnection2_" + e.Message);
+                    this.LogError("Err_UnableToCloseConnection2_" + e2.Message);
                     SignalSender.SendSignal("Err_UnableToCloseConnection2_" + e2.Message);
                 }
 
@@ -1371,7 +1371,7 @@ namespace Renrilin {
                 LogQ.Write("SOCKET_EXCEPTION1");
                 SignalSender.SendSignal("Dev_" + FullName.Substring(0, 4) + "_ConnectionFailed1");
                 LogError("Socket Connection Exception. Code: " + se.ErrorCode);
-                tcpClient = null;
+                closeConnection();
 
                 // A discovered device forgets its address after a socket failure so the next
                 // connect resolves it again. A manual device keeps its configured address and
@@ -1392,7 +1392,7 @@ namespace Renrilin {
                 LogQ.Write("SOCKET_EXCEPTION2");
                 SignalSender.SendSignal("Dev_" + FullName.Substring(0, 4) + "_ConnectionFailed2");
                 LogError("Error while connecting:" + ee.ToString());
-                tcpClient = null;
+                closeConnection();
                 LogInfo("connectTcpClient - Exit");
                 return;
             }
@@ -1441,7 +1441,7 @@ namespace Renrilin {
                     && ((encryptionTypes & EncryptionTypes.Fairplay_SAP_2_5) == 0)
                     && ((encryptionTypes & EncryptionTypes.MFiSAP) == 0))
                 {
-                    if (deviceModel.ToUpper().Contains("AppleTV") == true)
+                    if (deviceModel.ToUpper().Contains("APPLETV") == true)
                     {
                         Trace.WriteLine("XBMC_DETECTED");
                         return true;
@@ -2335,7 +2335,7 @@ namespace Renrilin {
         public void Standby()
         {
             LogInfo("Entering - Standby function");
-            if (Status != DeviceStatus.Connected && SubState != ConnectedSubState.Streaming)
+            if (Status != DeviceStatus.Connected || SubState != ConnectedSubState.Streaming)
             {
                 LogWarning("Invalid State to Standby");
                 return;
@@ -2402,7 +2402,7 @@ namespace Renrilin {
         public void Resume()
         {
             LogInfo("Resume function Enter");
-            if (Status != DeviceStatus.Connected && SubState != ConnectedSubState.Standby)
+            if (Status != DeviceStatus.Connected || SubState != ConnectedSubState.Standby)
             {
                 LogWarning("Invalid State to Resume");
                 return;
@@ -2519,16 +2519,22 @@ namespace Renrilin {
             public void ClearAllLog()
             {
                 if (logs == null) return; 
-                logs.Clear();
+                lock (addLock)
+                {
+                    logs.Clear();
+                }
             }
 
             public String GetAllLog()
             {
                 StringWriter output = new StringWriter();
 
-                foreach (String log in logs)
+                lock (addLock)
                 {
-                    output.WriteLine(log); 
+                    foreach (String log in logs)
+                    {
+                        output.WriteLine(log); 
+                    }
                 }
 
                 return output.ToString();
@@ -2723,7 +2729,8 @@ namespace Renrilin {
 
         /// <summary>
         /// Splits on commas when the string has any, otherwise on spaces. Each piece is matched by
-        /// a substring test on the part before '='; the last match wins and its quotes are trimmed.
+        /// a substring test on the part before its first '='; the last match wins and its quotes
+        /// are trimmed, so a value such as a padded base64 nonce keeps its own '='.
         /// Example: 'Digest realm="abc", nonce="1234"' splits into 'Digest realm="abc"' and '
         /// nonce="1234"', giving "abc" for realm and "1234" for nonce. A missing key gives "".
         /// </summary>
@@ -2750,7 +2757,7 @@ namespace Renrilin {
 
             foreach (string kv in kvList)
             {
-                string[] kvARR = kv.Split(new char[] { '=' });
+                string[] kvARR = kv.Split(new char[] { '=' }, 2);
                 if (kvARR[0].Contains(key))
                 {
                     value = kvARR[1].Trim(new char[] { '"' });
@@ -3136,6 +3143,7 @@ namespace Renrilin {
                 cleanUp();
                 LogError("FLUSH - Exit due to error");
                 reconnectIfNetworkError();
+                flushing = false;
                 return;
             }
 
