@@ -39,7 +39,7 @@ namespace AirTunesCommon
         /// </summary>
         public static AudioPacketMetadata deserialize( byte[] bytes ) {
             AudioPacketMetadata metadata = new AudioPacketMetadata();
-            metadata.header = RTPHeader.desserialize(bytes, 0);
+            metadata.header = RTPHeader.deserialize(bytes, 0);
             metadata.RTPTimestamp = RTPTime.deserialize(bytes, 4);
 
             return metadata;

@@ -98,7 +98,7 @@ namespace AirTunesCommon
             request.header.type = PayloadType.TimingRequest;
             request.header.seqNum = 7; // the sequence number RAOP senders put in timing requests
             request.referenceTime = new NTPTime();
-            request.recievedTime = new NTPTime();
+            request.receivedTime = new NTPTime();
             request.sendTime = NTPTime.FromDouble(localSeconds());
             this.timingClient.Send(request.serialize(), TimingPacket.SizeOfTimingPacket, this.senderTimingEndpoint);
         }
@@ -116,11 +116,11 @@ namespace AirTunesCommon
                 byte[] bytes = this.timingClient.EndReceive(ar, ref from);
                 double arrival = localSeconds();
 
-                TimingPacket reply = TimingPacket.desserialize(bytes);
+                TimingPacket reply = TimingPacket.deserialize(bytes);
                 if (reply != null && reply.header.type == PayloadType.TimingResponse)
                 {
                     double t1 = reply.referenceTime.DoubleValue;
-                    double t2 = reply.recievedTime.DoubleValue;
+                    double t2 = reply.receivedTime.DoubleValue;
                     double t3 = reply.sendTime.DoubleValue;
                     lock (this.syncRoot)
                     {

@@ -35,7 +35,7 @@ namespace AirTunesCommon {
         /// Reads 8 big-endian bytes; returns null instead of throwing when fewer than 8 bytes
         /// remain after offset.
         /// </summary>
-        public static NTPTime desserialize(byte[] bytes, int offset) {
+        public static NTPTime deserialize(byte[] bytes, int offset) {
             if (offset + SizeOfNTPTime > bytes.Length)
                 return null;
 

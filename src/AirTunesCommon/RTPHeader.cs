@@ -29,7 +29,7 @@ namespace AirTunesCommon
         /// Returns null when fewer than 4 bytes remain after offset. Byte 0 is not checked: a
         /// sender may set 0x90 on its first sync packet.
         /// </summary>
-        public static RTPHeader desserialize(byte[] bytes, int offset)
+        public static RTPHeader deserialize(byte[] bytes, int offset)
         {
             if (bytes == null || offset < 0 || offset + SizeOfHeader > bytes.Length)
                 return null;
@@ -58,7 +58,7 @@ namespace AirTunesCommon
         {
             if (bytes == null || bytes.Length < size)
                 return null;
-            RTPHeader header = desserialize(bytes, 0);
+            RTPHeader header = deserialize(bytes, 0);
             return Array.IndexOf(types, header.type) >= 0 ? header : null;
         }
 

@@ -24,7 +24,7 @@ namespace AirTunesCommon
         /// <summary>
         /// Returns null for anything that is not a resend request of 8 bytes or more.
         /// </summary>
-        public static ResendPacket desserialize(byte[] bytes)
+        public static ResendPacket deserialize(byte[] bytes)
         {
             RTPHeader header = RTPHeader.ReadPacketHeader(bytes, SizeOfResendPacket, PayloadType.RangeResend);
             if (header == null)

@@ -13,7 +13,7 @@ namespace AirTunesCommon
         /// <summary>
         /// Returns null for anything that is not a resend response holding at least an RTP header.
         /// </summary>
-        public static ResendPacketResponse desserialize(byte[] bytes)
+        public static ResendPacketResponse deserialize(byte[] bytes)
         {
             if (RTPHeader.ReadPacketHeader(bytes, RTPHeader.SizeOfHeader + AudioPacketMetadata.sizeOfMetadata, PayloadType.RangeResendResponse) == null)
                 return null;

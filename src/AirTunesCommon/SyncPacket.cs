@@ -15,7 +15,7 @@ namespace AirTunesCommon
         /// <summary>
         /// Returns null for anything that is not a sync packet of 20 bytes or more.
         /// </summary>
-        public static SyncPacket desserialize(byte[] bytes)
+        public static SyncPacket deserialize(byte[] bytes)
         {
             RTPHeader header = RTPHeader.ReadPacketHeader(bytes, SizeOfSyncPacket, PayloadType.Sync);
             if (header == null)
@@ -24,7 +24,7 @@ namespace AirTunesCommon
             SyncPacket packet = new SyncPacket();
             packet.header = header;
             packet.rtpTime = RTPTime.deserialize(bytes, 4);
-            packet.ntpTime = NTPTime.desserialize(bytes, 8);
+            packet.ntpTime = NTPTime.deserialize(bytes, 8);
             return packet;
         }
     }

@@ -4,7 +4,7 @@ namespace AirTunesCommon
 {
     /// <summary>
     /// Timing request (0x52) or reply (0x53), 32 bytes: header | 4 zero bytes | referenceTime |
-    /// recievedTime | sendTime, each an 8-byte NTP time. A reply's referenceTime is the request's
+    /// receivedTime | sendTime, each an 8-byte NTP time. A reply's referenceTime is the request's
     /// sendTime.
     /// </summary>
     internal class TimingPacket
@@ -12,7 +12,7 @@ namespace AirTunesCommon
         public const int SizeOfTimingPacket = 32;
         public RTPHeader header;
         public NTPTime referenceTime;
-        public NTPTime recievedTime;
+        public NTPTime receivedTime;
         public NTPTime sendTime;
 
         public byte[] serialize()
@@ -20,7 +20,7 @@ namespace AirTunesCommon
             byte[] bytes = new byte[SizeOfTimingPacket];
             Buffer.BlockCopy(this.header.serialize(), 0, bytes, 0, RTPHeader.SizeOfHeader);
             Buffer.BlockCopy(this.referenceTime.serialize(), 0, bytes, 8, NTPTime.SizeOfNTPTime);
-            Buffer.BlockCopy(this.recievedTime.serialize(), 0, bytes, 16, NTPTime.SizeOfNTPTime);
+            Buffer.BlockCopy(this.receivedTime.serialize(), 0, bytes, 16, NTPTime.SizeOfNTPTime);
             Buffer.BlockCopy(this.sendTime.serialize(), 0, bytes, 24, NTPTime.SizeOfNTPTime);
             return bytes;
         }
@@ -28,7 +28,7 @@ namespace AirTunesCommon
         /// <summary>
         /// Returns null for anything that is not a timing request or reply of 32 bytes or more.
         /// </summary>
-        public static TimingPacket desserialize(byte[] bytes)
+        public static TimingPacket deserialize(byte[] bytes)
         {
             RTPHeader header = RTPHeader.ReadPacketHeader(bytes, SizeOfTimingPacket, PayloadType.TimingRequest, PayloadType.TimingResponse);
             if (header == null)
@@ -36,9 +36,9 @@ namespace AirTunesCommon
 
             TimingPacket packet = new TimingPacket();
             packet.header = header;
-            packet.referenceTime = NTPTime.desserialize(bytes, 8);
-            packet.recievedTime = NTPTime.desserialize(bytes, 16);
-            packet.sendTime = NTPTime.desserialize(bytes, 24);
+            packet.referenceTime = NTPTime.deserialize(bytes, 8);
+            packet.receivedTime = NTPTime.deserialize(bytes, 16);
+            packet.sendTime = NTPTime.deserialize(bytes, 24);
             return packet;
         }
     }

@@ -28,7 +28,7 @@ namespace Renrilin {
 #region Class AirplayDevice
     class AirplayDevice : IDisposable, INotifyPropertyChanged {
         public event PropertyChangedEventHandler PropertyChanged;
-        #region Public properties: ConnectionTime, IPAddress, FullName, Name, Port, IsManual, DSPDelay, UniqueId, DeviceControllInstance, Status, SubState, IsMute, IsAppleTV, 
+        #region Public properties: ConnectionTime, IPAddress, FullName, Name, Port, IsManual, DSPDelay, UniqueId, DeviceControllerInstance, Status, SubState, IsMute, IsAppleTV, 
         //                            References, InterfaceIndex, Domain, ServiceType, AudioLatency, Volume, AutoConnect, AllowReconnect, SavePassword
         //                            ConnectToggleCommand, MuteToggleCommand, DeleteCommand, RemovePasswordCommand
         public DateTime ConnectionTime {
@@ -618,7 +618,7 @@ namespace Renrilin {
         TransportProtocols transportProtocols = (TransportProtocols)0;
         AudioCodecs audioCodecs = (AudioCodecs)0;
         EncryptionTypes encryptionTypes = (EncryptionTypes)0;
-        MetadatTypes metadatTypes = (MetadatTypes)0;
+        MetadataTypes metadataTypes = (MetadataTypes)0;
 
         Thread connectionThread = null;
         Thread disconnectionThread = null;
@@ -1455,7 +1455,7 @@ namespace Renrilin {
 
 
 
-        #region Misc private methods overridding, ToString()
+        #region Misc private methods overriding, ToString()
         public override String ToString() {
             return FullName;
         }
@@ -1776,7 +1776,7 @@ namespace Renrilin {
             }
 
             stringValue = stringValueOfTXTRecord(record, "md");
-            metadatTypes = (MetadatTypes)0;
+            metadataTypes = (MetadataTypes)0;
             if (stringValue != null)
             {
                 string[] splitString = null;
@@ -1788,15 +1788,15 @@ namespace Renrilin {
                         int val = Convert.ToInt32(str);
                         if (val == 0)
                         {
-                            metadatTypes |= MetadatTypes.text;
+                            metadataTypes |= MetadataTypes.text;
                         }
                         else if (val == 1)
                         {
-                            metadatTypes |= MetadatTypes.artwork;
+                            metadataTypes |= MetadataTypes.artwork;
                         }
                         else if (val == 2)
                         {
-                            metadatTypes |= MetadatTypes.progress;
+                            metadataTypes |= MetadataTypes.progress;
                         }
                         else
                         {
@@ -3545,33 +3545,33 @@ namespace Renrilin {
         }
 
         #region Logging Utilities
-        bool bufferring = false;
-        public bool Bufferring
+        bool buffering = false;
+        public bool Buffering
         {
             get
             {
-                return bufferring;
+                return buffering;
             }
             set
             {
-                if (bufferring == true && value == false)
+                if (buffering == true && value == false)
                 {
                     UpdateVolume();
                 }
 
-                bufferring = value;
-                NotifyPropertyChanged("Bufferring");
+                buffering = value;
+                NotifyPropertyChanged("Buffering");
             }
         }
         /// <summary>
         /// Progress from FirstRTPPacket towards the buffer size, clamped to 0..100. Example: 22050
         /// past FirstRTPPacket with bufferSizeInRTP 88200 gives 25.
         /// </summary>
-        public int BufferringPercent
+        public int BufferingPercent
         {
             get
             {
-                if (Bufferring == false)
+                if (Buffering == false)
                 {
                     return 0;
                 }
@@ -3701,11 +3701,11 @@ namespace Renrilin {
         /// During buffering, each stats update also pushes the volume; UpdateVolume ignores the
         /// call while a volume thread is already running.
         /// </summary>
-        public void NotifyBufferringStatsChanged()
+        public void NotifyBufferingStatsChanged()
         {
-            NotifyPropertyChanged("BufferringPercent");
+            NotifyPropertyChanged("BufferingPercent");
 
-            if (Bufferring == true)
+            if (Buffering == true)
             {
                 UpdateVolume();
             }
@@ -3765,7 +3765,7 @@ namespace Renrilin {
 
         // MetadataTypes
         [FlagsAttribute]
-        public enum MetadatTypes
+        public enum MetadataTypes
         {
             text = 0x1,
             artwork = 0x2,

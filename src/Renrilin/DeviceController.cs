@@ -398,17 +398,17 @@ namespace Renrilin {
                 return;
 
             IPAddress ip_address;
-            foreach(ManualDeviceSettings techDevice in manualDeviceList)
+            foreach(ManualDeviceSettings manualDevice in manualDeviceList)
             {
                 //1.Check whether the device is already in the list
-                AirplayDevice device = DeviceForFullName(techDevice.FullName);
+                AirplayDevice device = DeviceForFullName(manualDevice.FullName);
 
                 if (device == null)
                 {
-                    if (IPAddress.TryParse(techDevice.IPAddress, out ip_address))
+                    if (IPAddress.TryParse(manualDevice.IPAddress, out ip_address))
                     {
                         //Create the device
-                        device = new AirplayDevice(techDevice.FullName, ip_address, techDevice.Port, techDevice.Encryption, techDevice.DigestAuth);
+                        device = new AirplayDevice(manualDevice.FullName, ip_address, manualDevice.Port, manualDevice.Encryption, manualDevice.DigestAuth);
                         device.PropertyChanged += new PropertyChangedEventHandler(device_PropertyChanged);
 
                         devices.Add(device);
@@ -426,7 +426,7 @@ namespace Renrilin {
                     }
                     else
                     {
-                        Trace.TraceError("The IP address of the device could not be parsed:" + techDevice.FullName);
+                        Trace.TraceError("The IP address of the device could not be parsed:" + manualDevice.FullName);
                     }
                 }
                 else

@@ -6,7 +6,7 @@ namespace TuneRelay
     /// </summary>
     internal interface IRelay
     {
-        void SendSyncronizationPacket(byte[] rawPacket);
+        void SendSynchronizationPacket(byte[] rawPacket);
         void BufferChanged();
     }
 }

@@ -62,7 +62,7 @@ namespace TuneRelay
 		object resendListAccessLock = new object();
 
 		DateTime timeOfLastManagement = DateTime.Now;
-		DateTime timeOfLastFlushOrUnlflush = DateTime.Now;
+		DateTime timeOfLastFlushOrUnflush = DateTime.Now;
 		DateTime timeOfLastPing = DateTime.Now ; 
 
 		UdpClient timingPortClient = null;
@@ -129,11 +129,11 @@ namespace TuneRelay
 				device.FirstRTPPacket = 0;
 				if (device.SubState == AirplayDevice.ConnectedSubState.Streaming)
 					{
-					device.Bufferring = true;
+					device.Buffering = true;
 				    }
 				else
 					{
-					device.Bufferring = false;
+					device.Buffering = false;
 					}
 
 
@@ -169,7 +169,7 @@ namespace TuneRelay
 				else
 					{
 					device.LateResends = false;
-					device.Bufferring= false;	
+					device.Buffering= false;	
 					}            
 				}
 			}
@@ -565,7 +565,7 @@ namespace TuneRelay
 			{        
 			if (request!=null)
 				{
-				ResendPacket packetReceived = ResendPacket.desserialize(request.packet);
+				ResendPacket packetReceived = ResendPacket.deserialize(request.packet);
 				IPEndPoint deviceEndpoint = request.ipEndpoint;
 				if (packetReceived == null || deviceEndpoint== null)
 					{
@@ -784,7 +784,7 @@ namespace TuneRelay
 			    }  
 			}
 
-		public void SendSyncronizationPacket(byte[] rawPacket)
+		public void SendSynchronizationPacket(byte[] rawPacket)
 			{
 
 			try
@@ -837,11 +837,11 @@ namespace TuneRelay
 				{
 				try
 					{
-					if ( device != null &&  device.Bufferring)
+					if ( device != null &&  device.Buffering)
 						{
 						if (Buffer == null || device.SubState== AirplayDevice.ConnectedSubState.Standby)
 							{
-							device.Bufferring=false;
+							device.Buffering=false;
 							}
 						else if (device.FirstRTPPacket==0)
 							{
@@ -849,25 +849,25 @@ namespace TuneRelay
 							}
 						else if (device.FirstRTPPacket < _server.RTPStreamReceiver.getCurrentRTPTimeStamp())
 							{
-							device.Bufferring=false;
+							device.Buffering=false;
 							}
 
-						device.NotifyBufferringStatsChanged();
+						device.NotifyBufferingStatsChanged();
                         }
 					}
 				catch (Exception ex)
 					{
 					Trace.TraceError("AudioSource Manage: " + ex.InnerException);
 					// If device itself were null this line would throw again outside any handler.
-					device.Bufferring=false;
-					device.NotifyBufferringStatsChanged();
+					device.Buffering=false;
+					device.NotifyBufferingStatsChanged();
 				    }
 				}
 
 			// manage the flush and unflushing logic
 			try
 				{
-				if ((DateTime.Now-timeOfLastFlushOrUnlflush).TotalMilliseconds > 2000 )
+				if ((DateTime.Now-timeOfLastFlushOrUnflush).TotalMilliseconds > 2000 )
 					{ 
 					// With no live buffer, every paused device is put back to Streaming so none
 					// stays stuck in Waiting after the source stops.
@@ -907,7 +907,7 @@ namespace TuneRelay
 						if (selectedDevice!=null)
 							{
 							selectedDevice.SubState=AirplayDevice.ConnectedSubState.Waiting;
-							selectedDevice.Bufferring=false;
+							selectedDevice.Buffering=false;
 	
 							// Flush runs on the thread pool so the audio thread, which calls
 							// manage(), is never blocked by the device.
@@ -923,7 +923,7 @@ namespace TuneRelay
 							// pause another device at once while the stream is far behind.
 							if (diff<200)
 							    {
-								timeOfLastFlushOrUnlflush = DateTime.Now ;
+								timeOfLastFlushOrUnflush = DateTime.Now ;
 							    }
 						    }
 
@@ -932,20 +932,20 @@ namespace TuneRelay
 					else if (diff<50)
 						{
 
-						var devicewWaiting= getFirstWaitingDevice();
-						if (devicewWaiting!=null)
+						var deviceWaiting= getFirstWaitingDevice();
+						if (deviceWaiting!=null)
 							{
 							// clear resend list
 							lock (resendListAccessLock) 
 								{
-								devicewWaiting.ResendList.Clear();
+								deviceWaiting.ResendList.Clear();
 							    }
 
-							devicewWaiting.SubState= AirplayDevice.ConnectedSubState.Streaming;
-							devicewWaiting.Bufferring=true;
-							devicewWaiting.FirstRTPPacket = CurrRTPNum;
-							Trace.WriteLine(devicewWaiting.Name + " was recorded:" + diff);
-							timeOfLastFlushOrUnlflush = DateTime.Now;
+							deviceWaiting.SubState= AirplayDevice.ConnectedSubState.Streaming;
+							deviceWaiting.Buffering=true;
+							deviceWaiting.FirstRTPPacket = CurrRTPNum;
+							Trace.WriteLine(deviceWaiting.Name + " was recorded:" + diff);
+							timeOfLastFlushOrUnflush = DateTime.Now;
 					        }
 					    }
 				    }
@@ -1016,24 +1016,24 @@ namespace TuneRelay
 
         private AirplayDevice deviceWithWorstConnection ()
 			{
-			AirplayDevice selectedRingDevice= null;
+			AirplayDevice worstDevice= null;
 
 			foreach (var device in deviceListCopy())
 				{
 				if (device != null && 
 					device.SubState== AirplayDevice.ConnectedSubState.Streaming)
 					{
-					if (selectedRingDevice==null)
+					if (worstDevice==null)
 						{
-						selectedRingDevice= device;
+						worstDevice= device;
 					    }
-					else if (device.GetConnectionHealthIndex() >  selectedRingDevice.GetConnectionHealthIndex() )
+					else if (device.GetConnectionHealthIndex() >  worstDevice.GetConnectionHealthIndex() )
 						{
-						selectedRingDevice = device;						
+						worstDevice = device;						
 				        }
 				    }
 			    }
-			return selectedRingDevice;
+			return worstDevice;
             
 			}
 
@@ -1083,7 +1083,7 @@ namespace TuneRelay
 			try
 				{   
 				byte[] rawPacket= timingPortClient.EndReceive(ar,ref senderAddress);    
-				packet=TimingPacket.desserialize(rawPacket);
+				packet=TimingPacket.deserialize(rawPacket);
 				}
 			catch (Exception ex )
 				{
@@ -1119,8 +1119,8 @@ namespace TuneRelay
 			// The standard NTP-style reply: the request's send time becomes the reference, and the
 			// receive and send times are both "now" on the receiver's clock.
 			replyPacket.referenceTime= packet.sendTime;
-			replyPacket.recievedTime= _server.RTPStreamReceiver.Clock.GetCurrentNTPTime();// now
-			replyPacket.sendTime= replyPacket.recievedTime ;     
+			replyPacket.receivedTime= _server.RTPStreamReceiver.Clock.GetCurrentNTPTime();// now
+			replyPacket.sendTime= replyPacket.receivedTime ;     
 
 			try
 				{

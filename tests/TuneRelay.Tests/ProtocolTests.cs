@@ -22,7 +22,7 @@ namespace TuneRelay.Tests
             return new TimingPacket
             {
                 header = new RTPHeader { type = PayloadType.TimingResponse, seqNum = 7 },
-                referenceTime = new NTPTime(1, 2), recievedTime = new NTPTime(3, 4), sendTime = new NTPTime(5, 6)
+                referenceTime = new NTPTime(1, 2), receivedTime = new NTPTime(3, 4), sendTime = new NTPTime(5, 6)
             };
         }
 
@@ -34,7 +34,7 @@ namespace TuneRelay.Tests
         [Fact]
         public void PacketsKeepTheirWireLayout()
         {
-            SyncPacket sp = SyncPacket.desserialize(sync);
+            SyncPacket sp = SyncPacket.deserialize(sync);
             Assert.Equal(65536u, sp.rtpTime.timestamp);
             Assert.Equal("3758096385:0", sp.ntpTime.ToString());
             var syncInfo = new SyncInformation();
@@ -43,16 +43,16 @@ namespace TuneRelay.Tests
 
             byte[] timing = timingReply().serialize();
             Assert.Equal(new byte[] { 0x80, 0xD3, 0, 7, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 2 }, timing.Take(16));
-            TimingPacket tp = TimingPacket.desserialize(timing);
+            TimingPacket tp = TimingPacket.deserialize(timing);
             Assert.Equal(PayloadType.TimingResponse, tp.header.type);
             Assert.Equal(7, tp.header.seqNum);
-            Assert.Equal("1:2 3:4 5:6", tp.referenceTime + " " + tp.recievedTime + " " + tp.sendTime);
+            Assert.Equal("1:2 3:4 5:6", tp.referenceTime + " " + tp.receivedTime + " " + tp.sendTime);
 
             var resend = new ResendPacket { missedSeqNumber = 0xFFFE, count = 3 };
             resend.header.type = PayloadType.RangeResend;
             resend.header.seqNum = 1;
             Assert.Equal(new byte[] { 0x80, 0xD5, 0, 1, 0xFF, 0xFE, 0, 3 }, resend.serialize());
-            ResendPacket rp = ResendPacket.desserialize(resend.serialize());
+            ResendPacket rp = ResendPacket.deserialize(resend.serialize());
             Assert.Equal(0xFFFE, rp.missedSeqNumber);
             Assert.Equal(3, rp.count);
 
@@ -66,7 +66,7 @@ namespace TuneRelay.Tests
             Assert.Equal(513, back.header.seqNum);
             Assert.Equal(0x01020304u, back.RTPTimestamp.timestamp);
 
-            Assert.Equal(audio, ResendPacketResponse.desserialize(resendResponse(audio)).AudioPacket);
+            Assert.Equal(audio, ResendPacketResponse.deserialize(resendResponse(audio)).AudioPacket);
             Assert.Equal(PayloadType.RangeResendResponse, RTPHeader.GetPayLoadType(resendResponse(audio)));
             Assert.Equal(PayloadType.Sync, RTPHeader.GetPayLoadType(sync));
         }
@@ -74,7 +74,7 @@ namespace TuneRelay.Tests
         [Fact]
         public void ShortOrForeignPacketsGiveNull()
         {
-            var readers = new Func<byte[], object>[] { SyncPacket.desserialize, TimingPacket.desserialize, ResendPacket.desserialize, ResendPacketResponse.desserialize };
+            var readers = new Func<byte[], object>[] { SyncPacket.deserialize, TimingPacket.deserialize, ResendPacket.deserialize, ResendPacketResponse.deserialize };
             byte[][] good = { sync, timingReply().serialize(), new byte[] { 0x80, 0xD5, 0, 1, 0, 5, 0, 1 }, resendResponse(new byte[12]) };
             int[] sizes = { 20, 32, 8, 16 };
             for (int i = 0; i < readers.Length; i++)
@@ -86,7 +86,7 @@ namespace TuneRelay.Tests
                 Assert.Null(readers[i](foreign));
                 Assert.Null(readers[i](null));
             }
-            Assert.Null(RTPHeader.desserialize(new byte[5], 2));
+            Assert.Null(RTPHeader.deserialize(new byte[5], 2));
             Assert.Null(RTPTime.deserialize(new byte[5], 2));
         }
 
@@ -108,11 +108,11 @@ namespace TuneRelay.Tests
                     try
                     {
                         IPEndPoint from = null;
-                        TimingPacket request = TimingPacket.desserialize(sender.Receive(ref from));
+                        TimingPacket request = TimingPacket.deserialize(sender.Receive(ref from));
                         if (request.header.type != PayloadType.TimingRequest)
                             return;
                         var reply = new TimingPacket { header = new RTPHeader { type = PayloadType.TimingResponse, seqNum = 7 }, referenceTime = request.sendTime };
-                        reply.recievedTime = reply.sendTime = NTPTime.FromDouble(ntpNow() + 100);
+                        reply.receivedTime = reply.sendTime = NTPTime.FromDouble(ntpNow() + 100);
                         sender.Send(reply.serialize(), 32, from);
                     }
                     catch (Exception) { } // no request: the clock check below fails

@@ -593,7 +593,7 @@ namespace GarnoRio.AirTunesServer
                 return;
             }
             bool requestResend = insertRTPTimestampsForMissingPackets();
-            trimBufffer();
+            trimBuffer();
             if (requestResend)
             {
                 resendThreadWaitHandle.Set();
@@ -603,7 +603,7 @@ namespace GarnoRio.AirTunesServer
 
         }
 
-        private void trimBufffer()
+        private void trimBuffer()
         {
 
             UInt32 currentSample = GetCurrentSampleToPlay();
@@ -655,9 +655,9 @@ namespace GarnoRio.AirTunesServer
                 SyncPacket sp = null;
                 try
                 {
-                    var recvBufferStrong = controlUDPClient.EndReceive(ar, ref ep);
+                    var recvBuffer = controlUDPClient.EndReceive(ar, ref ep);
 
-                    var payLoadType = RTPHeader.GetPayLoadType(recvBufferStrong);
+                    var payLoadType = RTPHeader.GetPayLoadType(recvBuffer);
                     if (payLoadType == PayloadType.RangeResendResponse)
                     {
                         // Push packet into buffer
@@ -667,7 +667,7 @@ namespace GarnoRio.AirTunesServer
                             {
                                 if (ABuffer != null)
                                 {
-                                    ABuffer.AddRawPacketToBuffer(ResendPacketResponse.desserialize(recvBufferStrong).AudioPacket);
+                                    ABuffer.AddRawPacketToBuffer(ResendPacketResponse.deserialize(recvBuffer).AudioPacket);
                                 }
 
                             }
@@ -677,7 +677,7 @@ namespace GarnoRio.AirTunesServer
                         return;
                     }
 
-                    sp = SyncPacket.desserialize(recvBufferStrong);
+                    sp = SyncPacket.deserialize(recvBuffer);
 
                     if (sp == null)
                     {
@@ -688,7 +688,7 @@ namespace GarnoRio.AirTunesServer
 
                     if (relay != null)
                     {
-                        relay.SendSyncronizationPacket(recvBufferStrong);
+                        relay.SendSynchronizationPacket(recvBuffer);
                     }
 
 

@@ -46,16 +46,16 @@ namespace Renrilin.HTTPRemoteControl
                 }
 
                 // Only the first colon splits the line, so a value may itself contain colons.
-                int seperatorIndex = s.IndexOf(':');
-                if (seperatorIndex == -1)
+                int separatorIndex = s.IndexOf(':');
+                if (separatorIndex == -1)
                 {
                     Trace.WriteLine("HTTPUtils: Invalid Header Line");
                     return null;// invalid Header Line
                 }
 
-                string headerKey = s.Substring(0, seperatorIndex);
+                string headerKey = s.Substring(0, separatorIndex);
 
-                int i = seperatorIndex + 1;
+                int i = separatorIndex + 1;
                 while (i < s.Length && s[i] == ' ')
                 {
                     i++; // strip any spaces

@@ -82,8 +82,8 @@ namespace Renrilin.HTTPRemoteControl
                         d.Status = ad.Status.ToString();
                         d.Volume = ad.Volume;
                         d.SubState = ad.SubState.ToString();
-                        d.Buffering = ad.Bufferring;
-                        d.BufferingPercent =  ad.BufferringPercent;
+                        d.Buffering = ad.Buffering;
+                        d.BufferingPercent =  ad.BufferingPercent;
                         Devices.Add(d);
                     }
                 }
@@ -116,8 +116,8 @@ namespace Renrilin.HTTPRemoteControl
             d.Status = device.Status.ToString();
             d.Volume = device.Volume;
             d.SubState = device.SubState.ToString();
-            d.Buffering = device.Bufferring;
-            d.BufferingPercent = device.BufferringPercent;
+            d.Buffering = device.Buffering;
+            d.BufferingPercent = device.BufferingPercent;
            
             JavaScriptSerializer js = new JavaScriptSerializer();
             string res = js.Serialize(d);
