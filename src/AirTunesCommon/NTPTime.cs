@@ -14,7 +14,7 @@ namespace AirTunesCommon {
             get {
                 // Divides by 2^32-1 rather than 2^32, so a fraction of 0x80000000 reads as just
                 // over half a second.
-                return ((double)this.integer) + this.fraction / 4294967295.0;
+                return this.integer + this.fraction / 4294967295.0;
             }
         }
 

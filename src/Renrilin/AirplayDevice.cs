@@ -615,10 +615,10 @@ namespace Renrilin {
 
         String errorInfo = null;
 
-        TransportProtocols transportProtocols = (TransportProtocols)0;
-        AudioCodecs audioCodecs = (AudioCodecs)0;
-        EncryptionTypes encryptionTypes = (EncryptionTypes)0;
-        MetadataTypes metadataTypes = (MetadataTypes)0;
+        TransportProtocols transportProtocols = 0;
+        AudioCodecs audioCodecs = 0;
+        EncryptionTypes encryptionTypes = 0;
+        MetadataTypes metadataTypes = 0;
 
         Thread connectionThread = null;
         Thread disconnectionThread = null;
@@ -1631,7 +1631,7 @@ namespace Renrilin {
             }
             // Print Audio Codecs
             stringValue = stringValueOfTXTRecord(record, "cn");
-            audioCodecs = (AudioCodecs)0;
+            audioCodecs = 0;
             if (stringValue != null)
             {
                 string[] splitString = null;
@@ -1682,7 +1682,7 @@ namespace Renrilin {
 
 
             stringValue = stringValueOfTXTRecord(record, "et");
-            encryptionTypes = (EncryptionTypes)0;
+            encryptionTypes = 0;
             if (stringValue != null)
             {
                 string[] splitString = null;
@@ -1738,7 +1738,7 @@ namespace Renrilin {
 
             // Print Transport Protocols
             stringValue = stringValueOfTXTRecord(record, "tp");
-            transportProtocols = (TransportProtocols)0;
+            transportProtocols = 0;
             if (stringValue != null)
             {
                 string[] splitString = null;
@@ -1776,7 +1776,7 @@ namespace Renrilin {
             }
 
             stringValue = stringValueOfTXTRecord(record, "md");
-            metadataTypes = (MetadataTypes)0;
+            metadataTypes = 0;
             if (stringValue != null)
             {
                 string[] splitString = null;
@@ -3073,7 +3073,7 @@ namespace Renrilin {
                 }
                 else
                 {
-                    sdp = ("volume: " + percentToDB((double)totalVolume / (double)100).ToString("N6", CultureInfo.InvariantCulture) + "\r\n");    // Request a new DACP volume from the client 
+                    sdp = ("volume: " + percentToDB((double)totalVolume / 100).ToString("N6", CultureInfo.InvariantCulture) + "\r\n");    // Request a new DACP volume from the client 
                 }
 
                 #region Send request, and get response
@@ -3347,7 +3347,7 @@ namespace Renrilin {
 
             // Only successful round trips are sampled, in milliseconds, for the connection health
             // average.
-            RegisterConnectionHealthSample((int)((TimeSpan)(DateTime.Now - packetStart)).TotalMilliseconds);
+            RegisterConnectionHealthSample((int)(DateTime.Now - packetStart).TotalMilliseconds);
 
             return responsePacket;
         }

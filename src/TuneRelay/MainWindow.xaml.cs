@@ -337,7 +337,7 @@ namespace TuneRelay
         public void startupPosition()
         {
 
-            positionWindow(new System.Drawing.Point(Screen.PrimaryScreen.WorkingArea.Right - (int)10, Screen.PrimaryScreen.WorkingArea.Bottom - 10));
+            positionWindow(new System.Drawing.Point(Screen.PrimaryScreen.WorkingArea.Right - 10, Screen.PrimaryScreen.WorkingArea.Bottom - 10));
 
 
         }
@@ -403,7 +403,7 @@ namespace TuneRelay
 
 
 
-            System.Windows.Point translatedPointer = RealPixelsToWPF(new System.Windows.Point((float)point.X, (float)point.Y));
+            System.Windows.Point translatedPointer = RealPixelsToWPF(new System.Windows.Point(point.X, point.Y));
             System.Windows.Point screenBoundsBottomRight = RealPixelsToWPF(
                 new System.Windows.Point(
                     activeScreen.WorkingArea.Right,
@@ -416,7 +416,7 @@ namespace TuneRelay
                     activeScreen.Bounds.Location.Y
                     ));
 
-            double screenHeightInWPF = RealPixelsToWPF(new System.Windows.Point(0, (float)activeScreen.WorkingArea.Height)).Y;
+            double screenHeightInWPF = RealPixelsToWPF(new System.Windows.Point(0, activeScreen.WorkingArea.Height)).Y;
 
             this.MaxHeight = (int)(screenHeightInWPF * 0.90);
 

@@ -724,7 +724,7 @@ namespace TuneRelay
 			result.seqNum = (ushort) (packetSize / 4);
 			if ((packetSize % 4) > 0)
                 {
-				result.seqNum=(ushort) ((int)result.seqNum + 1);
+				result.seqNum=(ushort) (result.seqNum + 1);
                 } 			  
 			return result;
             

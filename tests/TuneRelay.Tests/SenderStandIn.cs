@@ -65,7 +65,7 @@ namespace TuneRelay.Tests
         public static byte[] Ntp(double seconds)
         {
             uint integer = (uint)seconds;
-            return Be((uint)integer).Concat(Be((uint)((seconds - integer) * 4294967296.0))).ToArray();
+            return Be(integer).Concat(Be((uint)((seconds - integer) * 4294967296.0))).ToArray();
         }
 
         public static double FromNtp(byte[] b, int offset)

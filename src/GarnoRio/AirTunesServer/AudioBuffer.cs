@@ -65,7 +65,7 @@ namespace GarnoRio.AirTunesServer
             emptyPacket = new byte[PCMBytesPerPacket];
             for (int i=0;i<emptyPacket.Length;i++)
             {
-                emptyPacket[i] = (byte)0;
+                emptyPacket[i] = 0;
             }
             
             audioPacketBuffer = new AudioPacket[UInt16.MaxValue + 1];
