@@ -139,7 +139,7 @@ namespace AirTunesCommon {
         }
 
         public byte[] serialize() {
-            byte[] bytes = new byte[8];
+            byte[] bytes = new byte[SizeOfNTPTime];
 
             byte[] integer = BitConverter.GetBytes(this.integer).Reverse().ToArray();
             byte[] fraction = BitConverter.GetBytes(this.fraction).Reverse().ToArray();

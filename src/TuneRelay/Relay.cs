@@ -509,7 +509,7 @@ namespace TuneRelay
 						if (device.ControlEndpoint!=null)
 							{
 							// Only the first 20 bytes of the raw sync packet are forwarded.
-							controlPortClient.Send(rawPacket,20, device.ControlEndpoint);
+							controlPortClient.Send(rawPacket,SyncPacket.SizeOfSyncPacket, device.ControlEndpoint);
 							}
 						}
 					catch (Exception ex )
@@ -675,9 +675,9 @@ namespace TuneRelay
 										// The 4-byte resend header is placed in front of the
 										// stored packet; the header is assumed to serialize to at
 										// least 4 bytes.
-										Byte[] wrappedPacket = new byte[4+packetToSend.Length];
-										System.Buffer.BlockCopy(hdr.serialize(),0, wrappedPacket, 0, 4);
-										System.Buffer.BlockCopy(packetToSend, 0, wrappedPacket, 4,packetToSend.Length);													
+										Byte[] wrappedPacket = new byte[RTPHeader.SizeOfHeader+packetToSend.Length];
+										System.Buffer.BlockCopy(hdr.serialize(),0, wrappedPacket, 0, RTPHeader.SizeOfHeader);
+										System.Buffer.BlockCopy(packetToSend, 0, wrappedPacket, RTPHeader.SizeOfHeader,packetToSend.Length);													
 										controlPortClient.Send(wrappedPacket,wrappedPacket.Length,device.ControlEndpoint);
 									    }
 									else
@@ -1125,7 +1125,7 @@ namespace TuneRelay
 			try
 				{
 				// The reply is sent as exactly 32 bytes of the serialized packet.
-				timingPortClient.Send(replyPacket.serialize(), 32, senderAddress);
+				timingPortClient.Send(replyPacket.serialize(), TimingPacket.SizeOfTimingPacket, senderAddress);
 				}
 			catch (Exception ex)
 				{

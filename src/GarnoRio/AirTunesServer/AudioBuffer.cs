@@ -111,7 +111,7 @@ namespace GarnoRio.AirTunesServer
                 {
                     return;
                 }
-                if (rawPacket.Length < 12)
+                if (rawPacket.Length < AudioPacketMetadata.sizeOfMetadata)
                 {
                     Trace.TraceError("Bad Packet: " + Encoding.UTF8.GetString(rawPacket));
                     return;

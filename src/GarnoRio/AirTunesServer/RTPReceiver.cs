@@ -548,7 +548,7 @@ namespace GarnoRio.AirTunesServer
 
                                         try
                                         {
-                                            controlUDPClient.Send(resendPacket.serialize(), 8, senderControlEndpoint);
+                                            controlUDPClient.Send(resendPacket.serialize(), ResendPacket.SizeOfResendPacket, senderControlEndpoint);
                                             firstTime = true;
                                         }
                                         catch (Exception ex)
