@@ -2772,14 +2772,10 @@ namespace Renrilin {
         /// </summary>
         private string findValueOfHeader(string header, string packet)
         {
-            string val = "";
-
             Regex headerRegex = new Regex(@"(^" + header + ": )(.+)", RegexOptions.Multiline);
             Match headerMatch = headerRegex.Match(packet);
 
-            val = headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
-
-            return val;
+            return headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
         }
 
         /// <summary>
@@ -3516,14 +3512,10 @@ namespace Renrilin {
         /// </summary>
         public String getValueOfHeader(String header, String packet)
         {
-            string val = "";
-
             Regex headerRegex = new Regex(@"(^" + header + ": )(.+)", RegexOptions.Multiline);
             Match headerMatch = headerRegex.Match(packet);
 
-            val = headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
-
-            return val;
+            return headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
         }
 
         /// <summary>
@@ -3533,15 +3525,12 @@ namespace Renrilin {
         /// </summary>
         public String getValueofParam(String param, String str)
         {
-            string val = "";
             string matchPattern = @"(" + param + @"=)(\d*)";
 
             Regex headerRegex = new Regex(matchPattern);
             Match headerMatch = headerRegex.Match(str);
 
-            val = headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
-
-            return val;
+            return headerMatch.Groups[2].ToString().Trim(new char[] { '\r' });
         }
 
         #region Logging Utilities

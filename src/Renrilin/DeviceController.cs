@@ -325,7 +325,7 @@ namespace Renrilin {
         /// </summary>
         public void AddManualDevice(String ip, UInt16 port, String Name, Boolean encryption, Boolean digestAuth)
         {
-            IPAddress ipAddress = null; ;
+            IPAddress ipAddress = null;
             if (IPAddress.TryParse(ip, out ipAddress) == false)
             {
                 Trace.WriteLine("DC 307: The IPaddress is invalid");
